@@ -42,7 +42,6 @@ internal sealed class Channel(DesktopUpdateChannel channel) : IDesktopUpdateChan
     public Task<DesktopUpdateChannel> ReadAsync(CancellationToken cancellationToken) => Task.FromResult(channel);
 }
 
-
 /// <summary>
 /// The app's own registration, before Velopack's.
 /// </summary>
