@@ -70,7 +70,7 @@ public sealed class VelopackDesktopUpdates : IDesktopUpdates
     /// <summary>
     /// Lazy instance of <see cref="UpdateManager"/>
     /// </summary>
-    private (DesktopUpdateChannel Channel, UpdateManager Update)? _current;
+    private (DesktopUpdateChannel Channel, UpdateManager Manager)? _current;
 
     /// <summary>
     /// Manager and update found by the last check, kept so ApplyAsync downloads exactly what was
@@ -222,8 +222,8 @@ public sealed class VelopackDesktopUpdates : IDesktopUpdates
     {
         using var _ = _gate.EnterScope();
 
-        return _found is (var found, var info) && info.TargetFullRelease.Version.ToString() == update.Version
-            ? (found, info)
+        return _found is (var manager, var info) && info.TargetFullRelease.Version.ToString() == update.Version
+            ? (manager, info)
             : null;
     }
 }
