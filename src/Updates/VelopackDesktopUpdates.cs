@@ -208,8 +208,8 @@ public sealed class VelopackDesktopUpdates : IDesktopUpdates
     {
         // Reuses the last check only when its version matches the one being applied, compared as
         // strings.
-        if (FoundOf(update) is (var found, var info))
-            return (found, info);
+        if (FoundOf(update) is { } found)
+            return found;
 
         // Sin la comprobacion previa no hay nada que aplicar.
         await CheckAsync(cancellationToken);
