@@ -76,7 +76,7 @@ public sealed class VelopackDesktopUpdates : IDesktopUpdates
     /// Manager and update found by the last check, kept so ApplyAsync downloads exactly what was
     /// offered; null when the last check found nothing.
     /// </summary>
-    private (UpdateManager Manager, UpdateInfo? Update)? _found;
+    private (UpdateManager Manager, UpdateInfo Update)? _found;
 
     /// <inheritdoc/>
     public VelopackDesktopUpdates(
