@@ -91,7 +91,7 @@ public sealed class VelopackDesktopUpdates : IDesktopUpdates
         IOptions<DesktopUpdatesOptions> options,
         ILogger<VelopackDesktopUpdates> logger,
         IDesktopUpdateChannelSource channel,
-        Func<UpdateOptions, UpdateManager>? manager,
+        Func<UpdateOptions, UpdateManager>? create,
         Action<UpdateManager, VelopackAsset>? restart = null,
         IVelopackLocator? locator = null)
     {
@@ -105,7 +105,7 @@ public sealed class VelopackDesktopUpdates : IDesktopUpdates
 
         _feed = new Uri(address, FeedPath);
         // The lambda reads _feed when called, so _feed must be set before this.
-        _create = manager ?? (updateOptions
+        _create = create ?? (updateOptions
             => new UpdateManager(
                 new SimpleWebSource(_feed, new VelopackFeedDownloader()),
                 updateOptions,
