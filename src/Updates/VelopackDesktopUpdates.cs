@@ -8,7 +8,7 @@ using Velopack.Sources;
 namespace Jalronor.Sdk.Desktop.Velopack.Updates;
 
 /// <summary>
-/// Updates files of a desktop app updated through Velopack, reading the releases off a static
+/// Updates of a desktop app updated through Velopack, reading the releases off a static
 /// HTTP feed (<see cref="DesktopUpdatesOptions.Feed"/>).
 /// </summary>
 public sealed class VelopackDesktopUpdates : IDesktopUpdates
