@@ -222,8 +222,8 @@ public sealed class VelopackDesktopUpdates : IDesktopUpdates
     {
         using var _ = _gate.EnterScope();
 
-        return _found is (var manager, var info) && info.TargetFullRelease.Version.ToString() == update.Version
-            ? (manager, info)
+        return _found is { } found && found.Update.TargetFullRelease.Version.ToString() == update.Version
+            ? found
             : null;
     }
 }
